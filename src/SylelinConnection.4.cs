@@ -885,5 +885,16 @@ namespace SQLVb6Connection
             }
             return flag;
         }
+
+        /// <summary>
+        /// The GFEATURES id of a feature table, -1 when GFEATURES does not name it.
+        /// </summary>
+        private int GetGfeatureTableIdFromTableName(string tableName)
+        {
+            SqlCommand command = new SqlCommand("SELECT [id] FROM [dbo].[GFEATURES] WHERE [table_name] = @tableName", connection, transaction);
+            command.Parameters.AddWithValue("@tableName", tableName);
+            object id = command.ExecuteScalar();
+            return (id == null || id == DBNull.Value) ? -1 : Convert.ToInt32(id);
+        }
     }
 }

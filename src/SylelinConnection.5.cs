@@ -12,7 +12,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 
 using System.Management;
-using PatMysqlConnector;
 using System.Data.Odbc;
 using System.Data.OracleClient;
 
@@ -27,9 +26,7 @@ using Microsoft.VisualBasic.CompilerServices;
 
 
 
-using SQLVb6Connection.Classes;
 using System.Device.Location;
-using SQLVb6Connection.AddressPointTableAdapters;
 
 namespace SQLVb6Connection
 {

@@ -4,7 +4,6 @@ using System.EnterpriseServices;
 using System.Linq;
 using System.Data;
 using System.Data.SqlClient;
-using SQLVb6Connection.KeruletWS;
 using System.Runtime.InteropServices;
 
 namespace SQLVb6Connection

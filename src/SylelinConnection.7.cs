@@ -125,6 +125,47 @@ namespace SQLVb6Connection
         }
 
         /// <summary>
+        /// Adds an open lock row for the tavkabel, the twin of LockTrack on TAVKABEL_LOCK.
+        /// </summary>
+        private void LockTavkabel(int tavkabelId, string userName)
+        {
+            if (CheckIsLocked("TAVKABEL_LOCK", "tavkabel_id", tavkabelId))
+            {
+                throw new Exception("Szerkesztésre zárolt távkábel! Id: " + tavkabelId.ToString());
+            }
+
+            WriteLog("LockTavkabel(tavkabelId = " + tavkabelId.ToString() + "): \t start");
+
+            SqlCommand command = new SqlCommand(
+                "INSERT INTO [dbo].[TAVKABEL_LOCK] ([tavkabel_id], [user_name]) VALUES (@tavkabelId, @userName)",
+                connection, transaction);
+            command.Parameters.AddWithValue("@tavkabelId", tavkabelId);
+            command.Parameters.AddWithValue("@userName", userName ?? string.Empty);
+            command.ExecuteNonQuery();
+
+            WriteLog("LockTavkabel (tavkabelId = " + tavkabelId.ToString() + "): \t end");
+        }
+
+        /// <summary>
+        /// True while the track has an open lock row (lockstate_kod 0), whoever holds it.
+        /// </summary>
+        private bool CheckTrackIsLocked(int trackId)
+        {
+            return CheckIsLocked("TRACK_LOCK", "track_id", trackId);
+        }
+
+        private bool CheckIsLocked(string lockTable, string idColumn, int id)
+        {
+            SqlCommand command = new SqlCommand(
+                "SELECT COUNT(*) FROM [dbo].[" + lockTable + "] WHERE [" + idColumn + "] = @id AND [lockstate_kod] = 0",
+                connection, transaction);
+            command.Parameters.AddWithValue("@id", id);
+            int openLocks = (int)command.ExecuteScalar();
+            WriteLog("CheckIsLocked(" + lockTable + ", " + id.ToString() + "): " + openLocks.ToString());
+            return openLocks > 0;
+        }
+
+        /// <summary>
         /// Same rules as UnlockTavkabel, applied to TRACK_LOCK: exactly one open row (lockstate_kod
         /// 0) owned by userName, compared without regard to case.
         /// </summary>

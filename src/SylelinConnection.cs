@@ -24,6 +24,9 @@ namespace SQLVb6Connection
     {
         private const string quote = "\"";
 
+        // connection string of ConnectByDef: the TTR_TEST database of this machine
+        private const string DefaultConnectionStringToSylelin = "Data Source=.;Initial Catalog=TTR_TEST;Integrated Security=True";
+
         // event declaration
         public event SqlVb6ConnectionOnMessage OnMessage;
 

@@ -1,0 +1,4 @@
+using Xunit;
+
+// SylelinConnection keeps a static connection: tests run one at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]

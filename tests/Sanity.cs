@@ -1,2 +1,0 @@
-using Xunit;
-public class Sanity { [Fact] public void Runs() { Assert.True(true); } }

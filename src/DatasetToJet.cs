@@ -25,6 +25,7 @@ namespace SQLVb6Connection
 
             if (File.Exists(mdbPath))
                 File.Delete(mdbPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(mdbPath));
 
             ADOX.Catalog catalog = new ADOX.Catalog();
             ADODB.Connection connection = (ADODB.Connection)catalog.Create(JetProvider + mdbPath);

@@ -194,7 +194,7 @@ namespace SQLVb6Connection
         WHERE ((created <= '{0}')
         AND ( (deleted IS NULL) OR (deleted > '{0}')) ) {1}",
           TransId,
-          (trackWhereIds == string.Empty ? string.Empty : "AND " + trackWhereIds),
+          (trackWhereIds == string.Empty ? string.Empty : "AND (" + trackWhereIds + ")"),
           (trackWhereIds == string.Empty ? "TOP 0" : string.Empty)),
         connection);
       dataAdapter.SelectCommand.Transaction = SylelinConnection.transaction;
@@ -495,7 +495,7 @@ namespace SQLVb6Connection
         int i;
         if(createdFeatures.TryGetValue(key, out i))
         {
-          if(!linkedTracks.Contains((int)row["track_id"]))
+          if(row["track_id"] != DBNull.Value && !linkedTracks.Contains((int)row["track_id"]))
           {
             linkedTracks.Add((int)row["track_id"]);
           }
@@ -539,7 +539,7 @@ namespace SQLVb6Connection
         int i;
         if(createdFeatures.TryGetValue(key, out i))
         {
-          if(!linkedTavkabels.Contains((int)row["track_id"]))
+          if(row["track_id"] != DBNull.Value && !linkedTavkabels.Contains((int)row["track_id"]))
           {
             linkedTavkabels.Add((int)row["track_id"]);
           }

@@ -257,7 +257,7 @@ namespace SQLVb6Connection
             string AlapterkepFolderPath = GetSetting("ServerAlapterkepFolder");
             foreach (var yeardir in Directory.GetDirectories(AlapterkepFolderPath))
             {
-                string dirname = yeardir.Split("\\".ToCharArray()).Last();
+                string dirname = yeardir.Split("\\/".ToCharArray()).Last();
                 if (int.TryParse(dirname, out year))
                 {
                     res.Add(year);

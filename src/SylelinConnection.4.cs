@@ -151,7 +151,7 @@ namespace SQLVb6Connection
                         {
                             // Converts the WKT text to a SqlGeometry. The second argument is the
                             // SRID given to the result.
-                            row[column2] = SqlGeometry.STGeomFromText(new SqlChars(row["geometry" + column2.ColumnName.Substring("SqlGeom".Length)].ToString().ToCharArray()), 0x5c54);
+                            row[column2] = SqlGeometry.STGeomFromText(new SqlChars(row["geometry" + column2.ColumnName.Substring("SqlGeom".Length)].ToString().ToCharArray()), 0x5c94);
                         }
                         else
                         {
@@ -761,7 +761,7 @@ namespace SQLVb6Connection
                 {
                     if (column2.ColumnName.StartsWith("SqlGeom"))
                     {
-                        row2[column2.ColumnName] = SqlGeometry.STGeomFromText(new SqlChars(row2["geometry" + column2.ColumnName.Substring("SqlGeom".Length)].ToString().ToCharArray()), 0x5c54);
+                        row2[column2.ColumnName] = SqlGeometry.STGeomFromText(new SqlChars(row2["geometry" + column2.ColumnName.Substring("SqlGeom".Length)].ToString().ToCharArray()), 0x5c94);
                     }
                 }
                 if ((((int)row2["row_state"]) == 1) || (((int)row2["row_state"]) == 3))

@@ -140,6 +140,14 @@ namespace ADODB
             Sqlite = JetFile.Open(path);
         }
 
+        // runs a statement that returns no rows
+        public Recordset Execute(string CommandText, out object RecordsAffected, int Options = -1)
+        {
+            using (var command = new SqliteCommand(CommandText, Sqlite, Transaction))
+                RecordsAffected = command.ExecuteNonQuery();
+            return null;
+        }
+
         public int BeginTrans()
         {
             Transaction = Sqlite.BeginTransaction();

@@ -88,6 +88,7 @@ namespace System.Data.SqlClient
             sql = Regex.Replace(sql, @"(\[dbo\]|(?<![\w\].])dbo)\.(?=[\[\w])", "", Options);
             sql = Regex.Replace(sql, @"\bsys\.(tables|columns|types)\b", "sys_$1", Options);
             sql = Regex.Replace(sql, @"@@identity\b", "last_insert_rowid()", Options);
+            sql = Regex.Replace(sql, @"\b0x([0-9a-f]*)\b", "x'$1'", Options);
             sql = Regex.Replace(sql, @"\bgeometry::STGeomFromText\s*\(", "geometry_STGeomFromText(", Options);
             sql = Regex.Replace(sql, @"\bDEFAULT\s+(\(\s*GETDATE\s*\(\s*\)\s*\)|GETDATE\s*\(\s*\))", "DEFAULT (" + Now + ")", Options);
             sql = Regex.Replace(sql, @"\bGETDATE\s*\(\s*\)", Now, Options);

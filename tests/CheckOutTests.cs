@@ -94,6 +94,9 @@ public class CheckOutTests
             Assert.Equal(new[] { 7 }, Ids(ds.Tables["TAVKABEL"]));
             Assert.Equal("LINESTRING (0 0, 50 50)", ds.Tables["HIRKSEGMENTS"].Rows[0]["geometry"]);
             Assert.Equal("alice", db.Scalar("SELECT [user_name] FROM [dbo].[TAVKABEL_LOCK] WHERE [tavkabel_id] = 7 AND [lockstate_kod] = 0"));
+
+            Exception error = Assert.ThrowsAny<Exception>(() => db.Connect("bob").LoadTracksToMdb("", "7", mdb, true, "bob", ""));
+            Assert.Contains("Szerkesztésre zárolt távkábel! Id: 7", error.Message);
         }
     }
 

@@ -15,7 +15,6 @@ namespace ADODB
 {
     public enum DataTypeEnum
     {
-        adEmpty = 0,
         adSmallInt = 2,
         adInteger = 3,
         adSingle = 4,
@@ -193,11 +192,6 @@ namespace ADODB
         internal Fields(List<Field> fields)
         {
             this.fields = fields;
-        }
-
-        public int Count
-        {
-            get { return fields.Count; }
         }
 
         public Field this[object Index]

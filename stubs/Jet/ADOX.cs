@@ -77,24 +77,6 @@ namespace ADOX
             this.connection = connection;
         }
 
-        public int Count
-        {
-            get { return Read().Count; }
-        }
-
-        public Table this[object Item]
-        {
-            get
-            {
-                Table table = Item is string
-                    ? Read().FirstOrDefault(t => string.Equals(t.Name, (string)Item, StringComparison.OrdinalIgnoreCase))
-                    : Read().ElementAtOrDefault(Convert.ToInt32(Item));
-                if (table == null)
-                    throw new IndexOutOfRangeException("Item cannot be found in the collection corresponding to the requested name or ordinal: " + Item);
-                return table;
-            }
-        }
-
         public void Append(object Item)
         {
             var table = (Table)Item;
@@ -154,21 +136,6 @@ namespace ADOX
     public class Columns : IEnumerable
     {
         private readonly List<Column> columns = new List<Column>();
-
-        public int Count
-        {
-            get { return columns.Count; }
-        }
-
-        public Column this[object Item]
-        {
-            get
-            {
-                return Item is string
-                    ? columns.First(c => string.Equals(c.Name, (string)Item, StringComparison.OrdinalIgnoreCase))
-                    : columns[Convert.ToInt32(Item)];
-            }
-        }
 
         // Item: a Column, or the name of a new column of the given type
         public void Append(object Item, DataTypeEnum Type = DataTypeEnum.adVarWChar, int DefinedSize = 0)

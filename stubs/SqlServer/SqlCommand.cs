@@ -93,11 +93,6 @@ namespace System.Data.SqlClient
             return (SqlDataReader)ExecuteDbDataReader(CommandBehavior.Default);
         }
 
-        public new SqlDataReader ExecuteReader(CommandBehavior behavior)
-        {
-            return (SqlDataReader)ExecuteDbDataReader(behavior);
-        }
-
         public override int ExecuteNonQuery()
         {
             if (connection.IsMaster && connection.State == ConnectionState.Open && connection.TryCreateDatabase(CommandText))
@@ -272,11 +267,6 @@ namespace System.Data.SqlClient
         public override bool IsSynchronized
         {
             get { return false; }
-        }
-
-        public new SqlParameter this[int index]
-        {
-            get { return items[index]; }
         }
 
         public new SqlParameter this[string parameterName]

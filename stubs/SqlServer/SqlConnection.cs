@@ -116,11 +116,6 @@ namespace System.Data.SqlClient
             return (SqlTransaction)BeginDbTransaction(IsolationLevel.ReadCommitted);
         }
 
-        public new SqlTransaction BeginTransaction()
-        {
-            return (SqlTransaction)BeginDbTransaction(IsolationLevel.ReadCommitted);
-        }
-
         public new SqlCommand CreateCommand()
         {
             return new SqlCommand(null, this);

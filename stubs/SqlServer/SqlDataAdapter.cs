@@ -29,24 +29,6 @@ namespace System.Data.SqlClient
             set { base.SelectCommand = value; }
         }
 
-        public new SqlCommand InsertCommand
-        {
-            get { return (SqlCommand)base.InsertCommand; }
-            set { base.InsertCommand = value; }
-        }
-
-        public new SqlCommand UpdateCommand
-        {
-            get { return (SqlCommand)base.UpdateCommand; }
-            set { base.UpdateCommand = value; }
-        }
-
-        public new SqlCommand DeleteCommand
-        {
-            get { return (SqlCommand)base.DeleteCommand; }
-            set { base.DeleteCommand = value; }
-        }
-
         protected override void OnRowUpdating(RowUpdatingEventArgs value)
         {
             if (RowUpdating != null)

@@ -59,11 +59,6 @@ namespace Microsoft.SqlServer.Types
             get { return PointOrdinate(c => c.Y); }
         }
 
-        public SqlDouble Z
-        {
-            get { return PointOrdinate(c => c.Z); }
-        }
-
         public SqlDouble M
         {
             get { return PointOrdinate(c => c.M); }

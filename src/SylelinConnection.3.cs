@@ -46,7 +46,7 @@ namespace SQLVb6Connection
 
             sqlstr = string.Format(@"SELECT *
                               FROM [dbo].[TRACKS]
-                              WHERE [id] = {0}", TrackId);
+                              WHERE [id] = {0} AND [deleted] IS NULL", TrackId);
             // From here on 'da' is the TRACKS adapter, so the Update below writes to TRACKS and
             // not to TELEPULESEK.
             da = new SqlDataAdapter(sqlstr, connection);
@@ -120,7 +120,7 @@ namespace SQLVb6Connection
 
             sqlstr = string.Format(@"SELECT *
                               FROM [dbo].[TAVKABEL]
-                              WHERE [id] = {0}", TavkabelId);
+                              WHERE [id] = {0} AND [deleted] IS NULL", TavkabelId);
             da = new SqlDataAdapter(sqlstr, connection);
             cb = new SqlCommandBuilder(da);
             

@@ -116,16 +116,20 @@ public class BaseMapTests
         {
             Maps(db);
             TrackData.Add(db);
+            db.Execute("INSERT INTO [dbo].[TRACKS] ([id], [nev], [telepulesek], [created], [deleted]) VALUES (3, 'T3', 'closed', 0, 1)");
+            db.Execute("INSERT INTO [dbo].[TAVKABEL] ([id], [nev], [telepulesek], [created], [deleted]) VALUES (7, 'K7', 'closed', 0, 1)");
             SylelinConnection connection = db.Connect();
 
             // track 3: s4 (in A) and s5 (in B), and s3 (in B) that no track holds; all in A of 2023
             Assert.Equal("A", connection.GetTelepulesNamesFromTrackId(2023, 3));
-            Assert.Equal(DBNull.Value, db.Scalar("SELECT [telepulesek] FROM [dbo].[TRACKS] WHERE [id] = 3"));
+            Assert.Equal(DBNull.Value, db.Scalar("SELECT [telepulesek] FROM [dbo].[TRACKS] WHERE [id] = 3 AND [deleted] IS NULL"));
             Assert.Equal("B;A", connection.GetTelepulesNamesFromTrackId(0, 3));
-            Assert.Equal("B;A", db.Scalar("SELECT [telepulesek] FROM [dbo].[TRACKS] WHERE [id] = 3"));
+            Assert.Equal("B;A", db.Scalar("SELECT [telepulesek] FROM [dbo].[TRACKS] WHERE [id] = 3 AND [deleted] IS NULL"));
 
             Assert.Equal("A", connection.GetTelepulesNamesFromTavkabelId(0, 7));
-            Assert.Equal("A", db.Scalar("SELECT [telepulesek] FROM [dbo].[TAVKABEL] WHERE [id] = 7"));
+            Assert.Equal("A", db.Scalar("SELECT [telepulesek] FROM [dbo].[TAVKABEL] WHERE [id] = 7 AND [deleted] IS NULL"));
+            Assert.Equal("closed", db.Scalar("SELECT [telepulesek] FROM [dbo].[TRACKS] WHERE [id] = 3 AND [deleted] = 1"));
+            Assert.Equal("closed", db.Scalar("SELECT [telepulesek] FROM [dbo].[TAVKABEL] WHERE [id] = 7 AND [deleted] = 1"));
         }
     }
 

@@ -38,9 +38,10 @@ public class LockTests
     {
         using (TestDatabase db = Locked())
         {
+            db.Execute("INSERT INTO [dbo].[TRACK_LOCK] ([track_id], [user_name]) VALUES (4, 'ALICE')");
             db.Connect().UnlockUser("alice");
 
-            Assert.Equal(new[] { 2, 2, 0 }, States(db, "TRACK_LOCK"));
+            Assert.Equal(new[] { 2, 2, 0, 2 }, States(db, "TRACK_LOCK"));
             Assert.Equal(new[] { 2 }, States(db, "TAVKABEL_LOCK"));
             Assert.Equal(0, Convert.ToInt32(db.Scalar("SELECT COUNT(*) FROM [dbo].[TRACK_LOCK] WHERE [user_name] = 'alice' AND [unlock_time] IS NULL")));
         }

@@ -153,7 +153,9 @@ namespace System.Data.SqlClient
                 throw new InvalidOperationException(transaction == null
                     ? "ExecuteReader requires the command to have a transaction when the connection assigned to the command is in a pending local transaction.  The Transaction property of the command has not been initialized."
                     : "The transaction is either not associated with the current connection or has been completed.");
-            List<string> statements = TSql.Statements(CommandText ?? string.Empty)
+            if (string.IsNullOrEmpty(CommandText))
+                throw new InvalidOperationException("ExecuteReader: CommandText property has not been initialized");
+            List<string> statements = TSql.Statements(CommandText)
                 .Select(s => TSql.Rewrite(s, connection.Database))
                 .Where(s => s.Trim().Length > 0)
                 .ToList();

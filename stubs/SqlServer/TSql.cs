@@ -16,6 +16,7 @@ namespace System.Data.SqlClient
     {
         // how the stand-in keeps datetime values: text that sorts as the time does
         internal const string DateTimeFormat = "yyyy-MM-dd HH:mm:ss.fff";
+        private static readonly string[] IsoDateTimeFormats = { "yyyy-MM-dd'T'HH:mm", "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd'T'HH:mm:ss.FFF" };
         private const string Now = "strftime('%Y-%m-%d %H:%M:%f','now','localtime')";
 
         private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
@@ -76,7 +77,12 @@ namespace System.Data.SqlClient
             var literals = new List<string>();
             string sql = Regex.Replace(statement, @"(?<![\w'])N?'(?:[^']|'')*'", m =>
             {
-                literals.Add(m.Value.StartsWith("N", StringComparison.OrdinalIgnoreCase) ? m.Value.Substring(1) : m.Value);
+                string literal = m.Value.StartsWith("N", StringComparison.OrdinalIgnoreCase) ? m.Value.Substring(1) : m.Value;
+                // an ISO 8601 datetime ('2026-01-07T08:00:00') in the form the stand-in keeps datetime values in
+                DateTime time;
+                if (DateTime.TryParseExact(literal.Trim('\''), IsoDateTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out time))
+                    literal = "'" + time.ToString(DateTimeFormat, CultureInfo.InvariantCulture) + "'";
+                literals.Add(literal);
                 return "\u0001" + (literals.Count - 1) + "\u0001";
             });
 
@@ -118,6 +124,8 @@ namespace System.Data.SqlClient
         {
             sql = Regex.Replace(sql, @"\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+NOT\s+NULL)?(\s+PRIMARY\s+KEY)?", "INTEGER PRIMARY KEY AUTOINCREMENT", Options);
             sql = Regex.Replace(sql, @"\(\s*max\s*\)", "(2147483647)", Options);
+            // character columns compare without regard to case, as under SQL Server's default collation
+            sql = Regex.Replace(sql, @"(?<![\w\[])(n?varchar|n?char|n?text)\b(?!\])(\s*\(\s*\d+\s*\))?", "$0 COLLATE NOCASE", Options);
             sql = Regex.Replace(sql, @"(\s*\b(FILESTREAM_ON|TEXTIMAGE_ON|ON)\s+(\[\w+\]|\w+))+\s*$", "", Options);
             sql = Regex.Replace(sql, @"\b(FILESTREAM|ROWGUIDCOL|CLUSTERED|NONCLUSTERED)\b", "", Options);
             // computed column: [name] AS (expression)

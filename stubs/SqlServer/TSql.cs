@@ -16,7 +16,7 @@ namespace System.Data.SqlClient
     {
         // how the stand-in keeps datetime values: text that sorts as the time does
         internal const string DateTimeFormat = "yyyy-MM-dd HH:mm:ss.fff";
-        private static readonly string[] IsoDateTimeFormats = { "yyyy-MM-dd'T'HH:mm", "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd'T'HH:mm:ss.FFF" };
+        private const string IsoDateTimeFormat = "yyyy-MM-dd'T'HH:mm:ss.FFF";
         private const string Now = "strftime('%Y-%m-%d %H:%M:%f','now','localtime')";
 
         private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
@@ -80,7 +80,7 @@ namespace System.Data.SqlClient
                 string literal = m.Value.StartsWith("N", StringComparison.OrdinalIgnoreCase) ? m.Value.Substring(1) : m.Value;
                 // an ISO 8601 datetime ('2026-01-07T08:00:00') in the form the stand-in keeps datetime values in
                 DateTime time;
-                if (DateTime.TryParseExact(literal.Trim('\''), IsoDateTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out time))
+                if (DateTime.TryParseExact(literal.Trim('\''), IsoDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out time))
                     literal = "'" + time.ToString(DateTimeFormat, CultureInfo.InvariantCulture) + "'";
                 literals.Add(literal);
                 return "\u0001" + (literals.Count - 1) + "\u0001";

@@ -289,7 +289,16 @@ namespace System.Data.SqlClient
         {
             public override object Invoke(object[] args)
             {
-                return StoredGeometry(SqlGeometry.STGeomFromText(new SqlTypes.SqlChars(args[0].ToString().ToCharArray()), Convert.ToInt32(args[1])));
+                try
+                {
+                    return StoredGeometry(SqlGeometry.STGeomFromText(new SqlTypes.SqlChars(args[0].ToString().ToCharArray()), Convert.ToInt32(args[1])));
+                }
+                catch (FormatException e)
+                {
+                    // returned, not thrown: SQLite fails the command with its message, as SQL
+                    // Server does; an exception thrown through SQLite would leave its lock held
+                    return e;
+                }
             }
         }
 

@@ -6,6 +6,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.EnterpriseServices;
 using System.Data.SqlTypes;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 
@@ -129,8 +130,6 @@ namespace SQLVb6Connection
                 }
                 WriteLog("	##MergeTotalSeconds:	" + (DateTime.Now - d1).TotalSeconds.ToString());
 
-                // Cleanup after this point runs only on success; on failure the XML file stays on
-                // disk and Close is not called here.
                 transaction.Commit();
             }
             catch (Exception e)
@@ -149,10 +148,13 @@ namespace SQLVb6Connection
                 // original exception type is not kept.
                 throw new Exception(error);
             }
-
-            File.Delete(xmlPathName);
-            ds.Dispose();
-            Close();
+            finally
+            {
+                // The XML file is deleted and the connection closed whether or not the merge worked.
+                File.Delete(xmlPathName);
+                ds.Dispose();
+                Close();
+            }
             WriteLog("Merge finished.");
         }
 
@@ -356,7 +358,7 @@ namespace SQLVb6Connection
             Open();
             string sql =
                 @"SELECT [geometry]
-        FROM [TTR_TEST].[dbo].[SEGMENTS]
+        FROM [dbo].[SEGMENTS]
         WHERE [deleted] is NULL
         AND [geometry] IS NOT NULL";
             SqlCommand sqlComm = new SqlCommand(sql, connection);
@@ -520,11 +522,12 @@ namespace SQLVb6Connection
                 WriteLog("MergeTracksToSQL:	 ERROR: " + error);
                 throw new Exception(error);
             }
-
-
-            // Unlike the track merge, the temporary XML file is not deleted here.
-            ds.Dispose();
-            Close();
+            finally
+            {
+                // Unlike the track merge, the temporary XML file is not deleted here.
+                ds.Dispose();
+                Close();
+            }
         }
 
         #region doc feltoltes
@@ -734,13 +737,13 @@ namespace SQLVb6Connection
             // The four values are logged with no separator between them.
             WriteLog("GetAlapterkepIbnPathsToRect:		box: " + x0.ToString("0.00") + y0.ToString("0.00") +
                      x1.ToString("0.00") + y1.ToString("0.00"));
-            // Coordinates use ToString() in the current culture; a decimal comma would produce
-            // invalid WKT. The polygon carries Z and M values of 0 and is given SRID 0.
-            string POLYGON = "POLYGON ((" + x0.ToString() + " " + y0.ToString() + " 0 0," +
-                             x1.ToString() + " " + y0.ToString() + " 0 0," +
-                             x1.ToString() + " " + y1.ToString() + " 0 0," +
-                             x0.ToString() + " " + y1.ToString() + " 0 0," +
-                             x0.ToString() + " " + y0.ToString() + " 0 0))";
+            // Coordinates are written with the invariant culture, so WKT always gets a decimal point.
+            // The polygon carries Z and M values of 0 and is given SRID 0.
+            string POLYGON = "POLYGON ((" + x0.ToString(CultureInfo.InvariantCulture) + " " + y0.ToString(CultureInfo.InvariantCulture) + " 0 0," +
+                             x1.ToString(CultureInfo.InvariantCulture) + " " + y0.ToString(CultureInfo.InvariantCulture) + " 0 0," +
+                             x1.ToString(CultureInfo.InvariantCulture) + " " + y1.ToString(CultureInfo.InvariantCulture) + " 0 0," +
+                             x0.ToString(CultureInfo.InvariantCulture) + " " + y1.ToString(CultureInfo.InvariantCulture) + " 0 0," +
+                             x0.ToString(CultureInfo.InvariantCulture) + " " + y0.ToString(CultureInfo.InvariantCulture) + " 0 0))";
 
             SqlChars coord = new SqlChars(POLYGON.ToCharArray());
 
@@ -984,9 +987,9 @@ namespace SQLVb6Connection
             }
             string[] result = new string[2];
 
-            // The point uses SRID 23700 and is formatted in the current culture, like the box
+            // The point uses SRID 23700 and is formatted in the invariant culture, like the box
             // above.
-            string POINT = string.Format("POINT ({0} {1})", x0.ToString(), y0.ToString());
+            string POINT = string.Format("POINT ({0} {1})", x0.ToString(CultureInfo.InvariantCulture), y0.ToString(CultureInfo.InvariantCulture));
 
             string SQL = string.Format(
                 @"SELECT TOP 1 [nev]

@@ -84,10 +84,10 @@ namespace SQLVb6Connection
             // Drops the trailing separator, so "A;B;" becomes "A;B". With no hits the result is
             // "".
             TelepulesNames = TelepulesNames.TrimEnd(';');
-            // Rows[0] throws if no track has this id. The stored value is rewritten only when its
-            // length differs from the new list and the newest year was queried, so older-year
-            // queries never change the row.
-            if (track.Rows[0]["telepulesek"].ToString().Length != TelepulesNames.Length
+            // Rows[0] throws if no track has this id. The stored value is rewritten only when it
+            // differs from the new list and the newest year was queried, so older-year queries
+            // never change the row.
+            if (track.Rows[0]["telepulesek"].ToString() != TelepulesNames
                 && Year == GetAlapterkepYears().Max())
             {
                 track.Rows[0]["telepulesek"] = TelepulesNames;
@@ -151,8 +151,8 @@ namespace SQLVb6Connection
                 TelepulesNames = TelepulesNames + s + ";";
             }
             TelepulesNames = TelepulesNames.TrimEnd(';');
-            // Same write-back rule as for tracks: a length change, and the newest year only.
-            if (track.Rows[0]["telepulesek"].ToString().Length != TelepulesNames.Length
+            // Same write-back rule as for tracks: a changed list, and the newest year only.
+            if (track.Rows[0]["telepulesek"].ToString() != TelepulesNames
                 && Year == GetAlapterkepYears().Max())
             {
                 track.Rows[0]["telepulesek"] = TelepulesNames;
@@ -267,8 +267,8 @@ namespace SQLVb6Connection
         }
 
         /// <summary>
-        /// Copies the server file when the local copy is missing or was created earlier than the
-        /// server file. Newer or equal local files are left as they are.
+        /// Copies the server file when the local copy is missing or was last written earlier than
+        /// the server file. Newer or equal local files are left as they are.
         /// </summary>
         private void UpdateAlapterkepFile(string ServerFilePath, string LocalFilePath)
         {
@@ -276,9 +276,8 @@ namespace SQLVb6Connection
             {
                 FileInfo localFile = new FileInfo(LocalFilePath);
                 FileInfo serverFile = new FileInfo(ServerFilePath);
-                // Creation time, not write time, is compared. An overwrite by File.Copy may keep
-                // the old creation time on the local file.
-                if (localFile.CreationTimeUtc < serverFile.CreationTimeUtc)
+                // Write time is compared, so a server file overwritten in place counts as newer.
+                if (localFile.LastWriteTimeUtc < serverFile.LastWriteTimeUtc)
                 {
                     System.IO.File.Copy(ServerFilePath, LocalFilePath, true);
                 }

@@ -238,7 +238,7 @@ namespace SQLVb6Connection
                                                 DataRow row7 = table3.NewRow();
                                                 row7["feature_table"] = row6["feature_table"];
                                                 row7["feature_id"] = row6["feature_id"];
-                                                row7["track_id"] = row6["track_id"];
+                                                row7["track_id"] = tavkabelIdChanges.ContainsKey((int)row6["track_id"]) ? tavkabelIdChanges[(int)row6["track_id"]] : (int)row6["track_id"];
                                                 row7["created"] = transId;
                                                 if (row7.Table.Columns.Contains("trid"))
                                                 {
@@ -264,7 +264,7 @@ namespace SQLVb6Connection
                                                 DataRow row9 = table2.NewRow();
                                                 row9["feature_table"] = row8["feature_table"];
                                                 row9["feature_id"] = row8["feature_id"];
-                                                row9["track_id"] = row8["track_id"];
+                                                row9["track_id"] = trackIdChanges.ContainsKey((int)row8["track_id"]) ? trackIdChanges[(int)row8["track_id"]] : (int)row8["track_id"];
                                                 row9["created"] = transId;
                                                 if (row9.Table.Columns.Contains("trid"))
                                                 {
@@ -313,15 +313,16 @@ namespace SQLVb6Connection
                                 foreach (DataRow row13 in rowArray3)
                                 {
                                     int num8;
-                                    // Any link in state 0 or 1 must have a live row in
+                                    // Any link in state 0, 1 or 3 must have a live row in
                                     // GFEATURES_TAVKABEL with the same id. With none, indexing [0]
                                     // throws IndexOutOfRangeException and the merge of this table
-                                    // stops. A link in state 3 matches no case here and is left as
-                                    // it is.
+                                    // stops. A link in state 3 is closed and re-created like one in
+                                    // state 0.
                                     DataRow[] rowArray8 = table3.Select(string.Format("id={0}", row13["id"]));
                                     switch (((int)row13["row_state"]))
                                     {
                                         case 0:
+                                        case 3:
                                             {
                                                 DataRow row14;
                                                 rowArray8[0]["deleted"] = transId;
@@ -374,6 +375,7 @@ namespace SQLVb6Connection
                                     switch (((int)row16["row_state"]))
                                     {
                                         case 0:
+                                        case 3:
                                             {
                                                 DataRow row17;
                                                 rowArray9[0]["deleted"] = transId;
@@ -423,6 +425,7 @@ namespace SQLVb6Connection
                                     switch (((int)row19["row_state"]))
                                     {
                                         case 0:
+                                        case 3:
                                             {
                                                 DataRow row20;
                                                 rowArray10[0]["deleted"] = transId;
@@ -691,9 +694,8 @@ namespace SQLVb6Connection
         private void MergeSafetyZoneTable(DataTable sourceTable, int featureId, int transId, DataTable sourceGfeaturesTracks, DataRow[] sourceDocumentsGfeatures)
         {
             WriteLog("\t\t.");
-            // Every row is read, not only live ones, so the one-row check below counts all stored
-            // versions of an id.
-            string selectCommandText = string.Format("SELECT * FROM  [dbo].[{0}]", sourceTable.TableName.Replace("]", "]]"));
+            // Only live rows are read, so a row that is already closed is not closed again.
+            string selectCommandText = string.Format("SELECT * FROM  [dbo].[{0}] WHERE [deleted] IS NULL", sourceTable.TableName.Replace("]", "]]"));
             SqlDataAdapter adapter = new SqlDataAdapter(selectCommandText, connection);
             // No CommandTimeout is set, so these commands use the SqlClient default of 30 seconds.
             adapter.SelectCommand.Transaction = transaction;
@@ -761,7 +763,9 @@ namespace SQLVb6Connection
                 {
                     if (column2.ColumnName.StartsWith("SqlGeom"))
                     {
-                        row2[column2.ColumnName] = SqlGeometry.STGeomFromText(new SqlChars(row2["geometry" + column2.ColumnName.Substring("SqlGeom".Length)].ToString().ToCharArray()), 0x5c94);
+                        row2[column2.ColumnName] = row2["geometry" + column2.ColumnName.Substring("SqlGeom".Length)] == DBNull.Value
+                            ? SqlGeometry.Null
+                            : SqlGeometry.STGeomFromText(new SqlChars(row2["geometry" + column2.ColumnName.Substring("SqlGeom".Length)].ToString().ToCharArray()), 0x5c94);
                     }
                 }
                 if ((((int)row2["row_state"]) == 1) || (((int)row2["row_state"]) == 3))

@@ -1,8 +1,10 @@
 extern alias lib;
 
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using lib::SQLVb6Connection;
 using Xunit;
 
@@ -40,6 +42,21 @@ public class BaseMapTests
         return list.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Replace('\\', '/')).ToArray();
     }
 
+    // a call made where numbers are written with a decimal comma
+    private static T InHungarian<T>(Func<T> call)
+    {
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("hu-HU");
+        try
+        {
+            return call();
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
+    }
+
     [Fact]
     public void GetAlapterkepEvekListsTheYearFolders()
     {
@@ -69,6 +86,9 @@ public class BaseMapTests
             File.WriteAllText(Path.Combine(local, "f1.ibn"), "mine");
             db.Connect().GetAlapterkepIbnPathsToRect(maps, local, 5, 5, 20, 20);
             Assert.Equal("mine", File.ReadAllText(Path.Combine(local, "f1.ibn")));
+
+            // coordinates with fractions, where the decimal separator is a comma
+            Assert.Equal(new[] { local + "/f1.ibn" }, Paths(InHungarian(() => db.Connect().GetAlapterkepIbnPathsToRect(maps, local, 5.5, 5.5, 20.5, 20.5))));
         }
     }
 
@@ -106,6 +126,7 @@ public class BaseMapTests
             Assert.Equal(new[] { "A", SquareA }, connection.GetTelepulesKontur(2024, 50, 0));
             Assert.Equal(new[] { "B", SquareB }, connection.GetTelepulesKontur(0, 200, 0));
             Assert.Equal(new[] { "", "" }, connection.GetTelepulesKontur(2024, 5000, 0));
+            Assert.Equal(new[] { "A", SquareA }, InHungarian(() => connection.GetTelepulesKontur(2024, 50.5, 0.5)));
         }
     }
 
@@ -146,6 +167,13 @@ public class BaseMapTests
             double[] lengths = db.Connect().GetTerrainLength();
 
             Assert.Equal(new[] { 100.0, 10.0, 10.0 }, lengths);
+
+            // a database of another name: its own segments
+            File.Copy(Path.Combine(db.Folder, "TTR_TEST.db"), Path.Combine(db.Folder, "TTR_PROD.db"));
+            db.Execute("DELETE FROM [dbo].[SEGMENTS]");
+            var prod = new SylelinConnection();
+            prod.Connect(db.ConnectionString.Replace("TTR_TEST", "TTR_PROD"), "alice");
+            Assert.Equal(new[] { 100.0, 10.0, 10.0 }, prod.GetTerrainLength());
         }
     }
 }

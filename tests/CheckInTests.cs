@@ -42,10 +42,15 @@ public class CheckInTests
         using (var db = new TestDatabase())
         {
             TrackData.Add(db);
+            db.Execute("INSERT INTO [dbo].[GFEATURES_TRACKS] ([feature_table], [feature_id], [track_id], [created]) VALUES (1, 1, 3, 1)");
             string mdb = Export(db);
             Edit(mdb,
                 "UPDATE TRACKS SET megj = 'edited', row_state = 3 WHERE id = 1",
                 "UPDATE SEGMENTS SET geometry = 'LINESTRING (0 0 NULL 100, 100 5 NULL 110)', row_state = 3 WHERE id = 1",
+                "UPDATE GFEATURES_TRACKS SET track_id = 2, row_state = 3 WHERE feature_id = 1 AND track_id = 3",
+                "INSERT INTO TRACKS (id, nev, row_state) VALUES (-1, 'T new', 2)",
+                "UPDATE SEGMENTS SET row_state = 3 WHERE id = 3",
+                "INSERT INTO GFEATURES_TRACKS (id, feature_table, feature_id, track_id, row_state) VALUES (-2, 1, 3, -1, 2)",
                 "UPDATE SEGMENTS SET row_state = 1 WHERE id = 4",
                 "INSERT INTO SEGMENTS (id, geometry, megj, row_state) VALUES (-1, 'LINESTRING (10 10, 20 20)', 'new', 2)",
                 "INSERT INTO GFEATURES_TRACKS (id, feature_table, feature_id, track_id, row_state) VALUES (-1, 1, -1, 1, 2)",
@@ -64,7 +69,7 @@ public class CheckInTests
             int moved = Convert.ToInt32(db.Scalar("SELECT [id] FROM [dbo].[SEGMENTS] WHERE [megj] = 's1' AND [deleted] IS NULL"));
             Assert.Equal("LINESTRING (0 0 NULL 100, 100 5 NULL 110)", db.Scalar("SELECT [geometry].AsTextZM() FROM [dbo].[SEGMENTS] WHERE [id] = @p0", moved));
             Assert.Equal(0, Count(db, "SELECT COUNT(*) FROM [dbo].[GFEATURES_TRACKS] WHERE [feature_id] = 1 AND [deleted] IS NULL"));
-            Assert.Equal(1, db.Scalar("SELECT [track_id] FROM [dbo].[GFEATURES_TRACKS] WHERE [feature_id] = @p0 AND [deleted] IS NULL", moved));
+            Assert.Equal(new object[] { 1, 2 }, db.Query("SELECT [track_id] FROM [dbo].[GFEATURES_TRACKS] WHERE [feature_id] = @p0 AND [deleted] IS NULL ORDER BY [track_id]", moved).Rows.Cast<DataRow>().Select(r => r[0]));
             Assert.Equal(1, db.Scalar("SELECT [doc_id] FROM [dbo].[DOCUMENTS_GFEATURES] WHERE [feature_id] = @p0 AND [deleted] IS NULL", moved));
 
             // the deleted segment and its links closed
@@ -76,6 +81,11 @@ public class CheckInTests
             Assert.True(added > 5);
             Assert.Equal(1, db.Scalar("SELECT [track_id] FROM [dbo].[GFEATURES_TRACKS] WHERE [feature_id] = @p0 AND [created] = 4", added));
             Assert.Equal(1, Count(db, "SELECT COUNT(*) FROM [dbo].[DOCUMENTS_GFEATURES] WHERE [feature_id] = 2 AND [doc_id] = 1 AND [created] = 4"));
+
+            // an unchanged segment's new link to the new track takes the track's server id
+            Assert.Equal(4, db.Scalar("SELECT [id] FROM [dbo].[TRACKS] WHERE [nev] = 'T new'"));
+            Assert.Equal(4, db.Scalar("SELECT [track_id] FROM [dbo].[GFEATURES_TRACKS] WHERE [feature_id] = 3 AND [created] = 4"));
+            Assert.Equal(0, Count(db, "SELECT COUNT(*) FROM [dbo].[SEGMENTS] WHERE [id] = 3 AND [deleted] IS NOT NULL"));
 
             DataTable locks = db.Query("SELECT [lockstate_kod] FROM [dbo].[TRACK_LOCK]");
             Assert.All(locks.Rows.Cast<DataRow>(), r => Assert.Equal((int)LockStates.UserUpload, r["lockstate_kod"]));
@@ -150,6 +160,7 @@ public class CheckInTests
                 "UPDATE SEGMENTS_BIZTONSAGI_OVEZET SET megj = 'zone edited', row_state = 3 WHERE id = 1",
                 "INSERT INTO SEGMENTS_BIZTONSAGI_OVEZET (id, geometry, megj, row_state) VALUES (-1, 'POLYGON ((0 0, 1 0, 1 1, 0 0))', 'zone new', 2)",
                 "INSERT INTO GFEATURES_TRACKS (id, feature_table, feature_id, track_id, row_state) VALUES (-1, 2009, -1, 2, 2)",
+                "INSERT INTO SEGMENTS_BIZTONSAGI_OVEZET (id, geometry, megj, row_state) VALUES (-2, NULL, 'zone without shape', 2)",
                 "UPDATE SEGMENTS SET megj = 'not merged', row_state = 3 WHERE id = 2");
 
             db.Connect().UploadSafetyZoneToSQL(mdb, "alice", "zones: ");
@@ -161,6 +172,12 @@ public class CheckInTests
             int added = Convert.ToInt32(db.Scalar("SELECT [id] FROM [dbo].[SEGMENTS_BIZTONSAGI_OVEZET] WHERE [megj] = 'zone new' AND [created] = 4"));
             Assert.Equal(2, db.Scalar("SELECT [track_id] FROM [dbo].[GFEATURES_TRACKS] WHERE [feature_table] = 2009 AND [feature_id] = @p0", added));
             Assert.Equal(0, Count(db, "SELECT COUNT(*) FROM [dbo].[SEGMENTS] WHERE [megj] = 'not merged'"));
+            Assert.Equal(DBNull.Value, db.Scalar("SELECT [geometry] FROM [dbo].[SEGMENTS_BIZTONSAGI_OVEZET] WHERE [megj] = 'zone without shape'"));
+
+            // the same upload again: zone 1 is closed already, so nothing is written
+            Assert.ThrowsAny<Exception>(() => db.Connect().UploadSafetyZoneToSQL(mdb, "alice", "again: "));
+            Assert.Equal(4, db.Scalar("SELECT [deleted] FROM [dbo].[SEGMENTS_BIZTONSAGI_OVEZET] WHERE [id] = 1"));
+            Assert.Equal(1, Count(db, "SELECT COUNT(*) FROM [dbo].[SEGMENTS_BIZTONSAGI_OVEZET] WHERE [megj] = 'zone edited'"));
         }
     }
 

@@ -176,51 +176,58 @@ namespace SQLVb6Connection
         private void CreateTableSchemaToSQL(string csvPath)
         {
             StreamReader sr = new StreamReader(csvPath);
-            string line; string[] tips;
-            char[] c = new char[1];
-            c[0] = char.Parse(";");
-
-            // The first line is a header and is skipped.
-            line = sr.ReadLine();
-
-            // The table name is the file name without its extension, so PIPES.csv creates PIPES.
-            string tableName = Path.GetFileNameWithoutExtension(csvPath);
-
-            // Every table gets an identity id and a geometry column first, and created and deleted
-            // columns last. NewTableRec relies on id and created.
-            string SqlStr = "CREATE TABLE " + QuoteName(tableName) + " ([id] int IDENTITY(1,1) NOT NULL, [geometry] geometry NULL, ";
-            while (!sr.EndOfStream)
+            try
             {
+                string line; string[] tips;
+                char[] c = new char[1];
+                c[0] = char.Parse(";");
+
+                // The first line is a header and is skipped.
                 line = sr.ReadLine();
-                // The first empty line ends the column list, and any later lines are ignored.
-                if (line.Length == 0) break;
 
-                // Only a quote-comma-quote sequence becomes a separator, so commas inside a type
-                // survive. Type names are mapped from Oracle to SQL Server: VARCHAR2(20 BYTE)
-                // becomes varchar(20), NUMBER(10,2) becomes numeric(10,2), and a bare NUMBER
-                // becomes int. "NUMBER(" must be replaced before "NUMBER", or NUMBER(10) would
-                // become int(10) and fail the type check.
-                line = line.Replace("\",\"", "\";\"");
-                line = line.Replace("VARCHAR2", "varchar");
-                line = line.Replace(" BYTE)", ")");
-                line = line.Replace("NUMBER(", "numeric(");
-                line = line.Replace("NUMBER", "int");
-                line = line.Replace("\"", "");
+                // The table name is the file name without its extension, so PIPES.csv creates PIPES.
+                string tableName = Path.GetFileNameWithoutExtension(csvPath);
 
-                // Field 0 is the column name and field 1 the type. A line with fewer than two
-                // fields throws IndexOutOfRangeException.
-                tips = line.Split(c);
-                SqlStr += QuoteName(tips[0]) + " " + CheckColumnType(tips[1]) + " NULL, ";
+                // Every table gets an identity id and a geometry column first, and created and deleted
+                // columns last. NewTableRec relies on id and created.
+                string SqlStr = "CREATE TABLE " + QuoteName(tableName) + " ([id] int IDENTITY(1,1) NOT NULL, [geometry] geometry NULL, ";
+                while (!sr.EndOfStream)
+                {
+                    line = sr.ReadLine();
+                    // The first empty line ends the column list, and any later lines are ignored.
+                    if (line.Length == 0) break;
+
+                    // Only a quote-comma-quote sequence becomes a separator, so commas inside a type
+                    // survive.
+                    line = line.Replace("\",\"", "\";\"");
+                    line = line.Replace("\"", "");
+
+                    // Field 0 is the column name and field 1 the type. A line with fewer than two
+                    // fields throws IndexOutOfRangeException.
+                    tips = line.Split(c);
+                    // Only the type is mapped from Oracle to SQL Server, so a column name such as
+                    // HOUSE_NUMBER stays as it is: VARCHAR2(20 BYTE) becomes varchar(20),
+                    // NUMBER(10,2) becomes numeric(10,2), and a bare NUMBER becomes int. "NUMBER("
+                    // must be replaced before "NUMBER", or NUMBER(10) would become int(10) and fail
+                    // the type check.
+                    tips[1] = tips[1].Replace("VARCHAR2", "varchar");
+                    tips[1] = tips[1].Replace(" BYTE)", ")");
+                    tips[1] = tips[1].Replace("NUMBER(", "numeric(");
+                    tips[1] = tips[1].Replace("NUMBER", "int");
+                    SqlStr += QuoteName(tips[0]) + " " + CheckColumnType(tips[1]) + " NULL, ";
+                }
+                SqlStr += "[created] int NULL, [deleted] int NULL) ON [PRIMARY] TEXTIMAGE_ON [PRIMARY]";
+
+                SqlCommand myCommand = connection.CreateCommand();
+                myCommand.CommandText = SqlStr;
+                this.Open();
+                myCommand.ExecuteNonQuery();
             }
-            SqlStr += "[created] int NULL, [deleted] int NULL) ON [PRIMARY] TEXTIMAGE_ON [PRIMARY]";
-
-            SqlCommand myCommand = connection.CreateCommand();
-            myCommand.CommandText = SqlStr;
-            this.Open();
-            myCommand.ExecuteNonQuery();
-            this.Close();
-
-            sr.Close();
+            finally
+            {
+                this.Close();
+                sr.Close();
+            }
         }
 
         private static string QuoteName(string name)
@@ -253,9 +260,14 @@ namespace SQLVb6Connection
 
             OracleDataAdapter ada = new OracleDataAdapter("SELECT * FROM " + TableName, conn);
             DataTable dt = new DataTable();
-            ada.Fill(dt);
-
-            conn.Close();
+            try
+            {
+                ada.Fill(dt);
+            }
+            finally
+            {
+                conn.Close();
+            }
 
             //Tabla letrehozasa
             string str = "CREATE TABLE " + QuoteName(TableName) + " (" + QuoteName(dt.Columns[0].ColumnName) + " int NOT NULL, " + QuoteName(dt.Columns[1].ColumnName) + " nvarchar(120) NOT NULL, PRIMARY KEY (" + QuoteName(dt.Columns[0].ColumnName) + "))";
@@ -265,23 +277,29 @@ namespace SQLVb6Connection
             // characters, makes its INSERT fail.
             SqlCommand myCommand = connection.CreateCommand();
             this.Open();
-            myCommand.CommandText = str;
-            myCommand.ExecuteNonQuery();
-
-            foreach (DataRow thisdr in dt.Rows)
+            try
             {
-                str = "INSERT INTO " + QuoteName(TableName) + " VALUES (@kod, @nev)";
                 myCommand.CommandText = str;
-                // The same command is reused for every row, so the parameters are cleared first to
-                // avoid duplicate names.
-                myCommand.Parameters.Clear();
-                myCommand.Parameters.AddWithValue("@kod", thisdr[0].ToString());
-                myCommand.Parameters.AddWithValue("@nev", thisdr[1].ToString());
                 myCommand.ExecuteNonQuery();
-            }
 
-            System.Threading.Thread.Sleep(2000);
-            this.Close();
+                foreach (DataRow thisdr in dt.Rows)
+                {
+                    str = "INSERT INTO " + QuoteName(TableName) + " VALUES (@kod, @nev)";
+                    myCommand.CommandText = str;
+                    // The same command is reused for every row, so the parameters are cleared first to
+                    // avoid duplicate names.
+                    myCommand.Parameters.Clear();
+                    myCommand.Parameters.AddWithValue("@kod", thisdr[0].ToString());
+                    myCommand.Parameters.AddWithValue("@nev", thisdr[1].ToString());
+                    myCommand.ExecuteNonQuery();
+                }
+
+                System.Threading.Thread.Sleep(2000);
+            }
+            finally
+            {
+                this.Close();
+            }
         }
 
         /// <summary>
@@ -293,46 +311,52 @@ namespace SQLVb6Connection
         private void CreateKodTableToSQL(string csvPath)
         {
             StreamReader sr = new StreamReader(csvPath);
-            string line; string[] tips;
-            char[] c = new char[1];
-            c[0] = char.Parse(";");
-
-            // The header line gives the code and name column names. An empty file makes line null
-            // and the Replace call throws.
-            line = sr.ReadLine();
-            line = line.Replace("\",\"", "\";\"");
-            line = line.Replace("\"", "");
-            tips = line.Split(c);
-            string tableName = Path.GetFileNameWithoutExtension(csvPath);
-
-            string SqlStr = "CREATE TABLE " + QuoteName(tableName) + " (" + QuoteName(tips[0]) + " int NOT NULL, " + QuoteName(tips[1]) + " nvarchar(120) NOT NULL, PRIMARY KEY (" + QuoteName(tips[0]) + "))";
-            SqlCommand myCommand = connection.CreateCommand();
-            this.Open();
-            myCommand.CommandText = SqlStr;
-            myCommand.ExecuteNonQuery();
-
-            while (!sr.EndOfStream)
+            try
             {
-                line = sr.ReadLine();
-                if (line.Length == 0) break;
+                string line; string[] tips;
+                char[] c = new char[1];
+                c[0] = char.Parse(";");
 
+                // The header line gives the code and name column names. An empty file makes line null
+                // and the Replace call throws.
+                line = sr.ReadLine();
                 line = line.Replace("\",\"", "\";\"");
                 line = line.Replace("\"", "");
-
-                // Fields after the second are ignored. The code goes through as a string and is
-                // converted by the server to the int column.
                 tips = line.Split(c);
-                SqlStr = "INSERT INTO " + QuoteName(tableName) + " VALUES (@kod, @nev)";
-                myCommand.CommandText = SqlStr;
-                myCommand.Parameters.Clear();
-                myCommand.Parameters.AddWithValue("@kod", tips[0]);
-                myCommand.Parameters.AddWithValue("@nev", tips[1]);
-                myCommand.ExecuteNonQuery();
-            }
+                string tableName = Path.GetFileNameWithoutExtension(csvPath);
 
-            System.Threading.Thread.Sleep(2000);
-            this.Close();
-            sr.Close();
+                string SqlStr = "CREATE TABLE " + QuoteName(tableName) + " (" + QuoteName(tips[0]) + " int NOT NULL, " + QuoteName(tips[1]) + " nvarchar(120) NOT NULL, PRIMARY KEY (" + QuoteName(tips[0]) + "))";
+                SqlCommand myCommand = connection.CreateCommand();
+                this.Open();
+                myCommand.CommandText = SqlStr;
+                myCommand.ExecuteNonQuery();
+
+                while (!sr.EndOfStream)
+                {
+                    line = sr.ReadLine();
+                    if (line.Length == 0) break;
+
+                    line = line.Replace("\",\"", "\";\"");
+                    line = line.Replace("\"", "");
+
+                    // Fields after the second are ignored. The code goes through as a string and is
+                    // converted by the server to the int column.
+                    tips = line.Split(c);
+                    SqlStr = "INSERT INTO " + QuoteName(tableName) + " VALUES (@kod, @nev)";
+                    myCommand.CommandText = SqlStr;
+                    myCommand.Parameters.Clear();
+                    myCommand.Parameters.AddWithValue("@kod", tips[0]);
+                    myCommand.Parameters.AddWithValue("@nev", tips[1]);
+                    myCommand.ExecuteNonQuery();
+                }
+
+                System.Threading.Thread.Sleep(2000);
+            }
+            finally
+            {
+                this.Close();
+                sr.Close();
+            }
         }
 
         /// <summary>
@@ -560,6 +584,8 @@ namespace SQLVb6Connection
                 }
                 catch (Exception)
                 {
+                    // The attempt that failed may have left its handler attached.
+                    DatasetToJet.OnMessage -= new SqlVb6ConnectionOnMessage(DatasetToJet_OnMessage);
                     if (OnMessage != null) OnMessage(string.Format("60#{0}#{1}", c_progress, "MDB séma létrehozása"));
                     c_progress++;
                     //Ha a feltöltésnél hiba történt, akkor újrageneráljuk a sémamásolatot
@@ -580,6 +606,8 @@ namespace SQLVb6Connection
             }
             catch (Exception)
             {
+                // The attempt that failed may have left its handler attached.
+                DatasetToJet.OnMessage -= new SqlVb6ConnectionOnMessage(DatasetToJet_OnMessage);
                 if (OnMessage != null) OnMessage(string.Format("60#{0}#{1}", c_progress, "MDB séma létrehozása"));
                 c_progress++;
                 //Ha a feltöltésnél hiba történt, akkor újrageneráljuk a sémamásolatot
@@ -643,6 +671,8 @@ namespace SQLVb6Connection
                 }
                 catch (Exception)
                 {
+                    // The attempt that failed may have left its handler attached.
+                    DatasetToJet.OnMessage -= new SqlVb6ConnectionOnMessage(DatasetToJet_OnMessage);
                     if (OnMessage != null) OnMessage(string.Format("60#{0}#{1}", c_progress, "MDB séma létrehozása"));
                     c_progress++;
                     //Ha a feltöltésnél hiba történt, akkor újrageneráljuk a sémamásolatot
@@ -663,6 +693,8 @@ namespace SQLVb6Connection
             }
             catch (Exception)
             {
+                // The attempt that failed may have left its handler attached.
+                DatasetToJet.OnMessage -= new SqlVb6ConnectionOnMessage(DatasetToJet_OnMessage);
                 if (OnMessage != null) OnMessage(string.Format("60#{0}#{1}", c_progress, "MDB séma létrehozása"));
                 c_progress++;
                 //Ha a feltöltésnél hiba történt, akkor újrageneráljuk a sémamásolatot

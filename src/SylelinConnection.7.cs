@@ -257,7 +257,8 @@ namespace SQLVb6Connection
             a.SelectCommand.CommandTimeout = 60; // default 30
 
             WriteLog("GetExistingDocId dataAdapter.Fill>>> ");
-            a.Fill(t);
+            if (FileSize > 0)
+                a.Fill(t);
             WriteLog("GetExistingDocId dataAdapter.Fill<<< ");
             foreach (DataRow r in t.Rows)
             {
@@ -307,7 +308,8 @@ namespace SQLVb6Connection
             a.SelectCommand.CommandTimeout = 60; // default 30
 
             WriteLog("GetExistingDocId dataAdapter.Fill>>> ");
-            a.Fill(t);
+            if (FileSize > 0)
+                a.Fill(t);
             WriteLog("GetExistingDocId dataAdapter.Fill<<< ");
             foreach (DataRow r in t.Rows)
             {
@@ -543,7 +545,7 @@ namespace SQLVb6Connection
                 // Fields of a deleted row cannot be read, so deleted GFEATURES rows are skipped.
                 if (row.RowState == DataRowState.Deleted)
                 {
-                    MessageBox.Show("...");
+                    continue;
                 }
                 else
                 {
@@ -705,35 +707,39 @@ namespace SQLVb6Connection
                     + "[dbo].[DOCUMENTS] WHERE id = " + fileId.ToString() + " ";
 
                 SqlCommand command = new SqlCommand(queryString, connection, transaction);
-                SqlDataReader reader = command.ExecuteReader();
-
-                while (reader.Read())
+                // The reader is closed before a rollback, which SqlClient refuses while it is open.
+                using (SqlDataReader reader = command.ExecuteReader())
                 {
-                    string path = reader[0].ToString();
-                    byte[] transactionContext = (byte[])reader[1];
-                    Byte[] FileContent = (Byte[])reader[3];
-                    
-                    // An empty fileName means the name stored in doc_name is used.
-                    if (fileName == "")
-                        fileName = reader[2].ToString();
-
-                    if (!Directory.Exists(destFilePath))
+                    while (reader.Read())
                     {
-                        Directory.CreateDirectory(destFilePath);
+                        string path = reader[0].ToString();
+                        byte[] transactionContext = (byte[])reader[1];
+                        Byte[] FileContent = (Byte[])reader[3];
+                    
+                        // An empty fileName means the name stored in doc_name is used.
+                        if (fileName == "")
+                            fileName = reader[2].ToString();
+
+                        if (!Directory.Exists(destFilePath))
+                        {
+                            Directory.CreateDirectory(destFilePath);
+                        }
+
+                        // The name is appended without a separator, so destFilePath must end with one.
+                        // Example: "C:\\docs\\" + "a.pdf".
+                        destFilePath += fileName;
+
+                        // FileMode.Create overwrites an existing file of the same name.
+                        using (FileStream SqlFileStream = new FileStream(destFilePath, FileMode.Create, FileAccess.Write, FileShare.Write))
+                        {
+                            SqlFileStream.Write(FileContent, 0, FileContent.Length);
+                            SqlFileStream.Flush();
+                            SqlFileStream.Close();
+                        }
                     }
 
-                    // The name is appended without a separator, so destFilePath must end with one.
-                    // Example: "C:\\docs\\" + "a.pdf".
-                    destFilePath += fileName;
-
-                    // FileMode.Create overwrites an existing file of the same name.
-                    FileStream SqlFileStream = new FileStream(destFilePath, FileMode.Create, FileAccess.Write, FileShare.Write);
-                    SqlFileStream.Write(FileContent, 0, FileContent.Length);
-                    SqlFileStream.Flush();
-                    SqlFileStream.Close();
+                    reader.Close();
                 }
-
-                reader.Close();
 
                 transaction.Commit();
             }
@@ -756,9 +762,10 @@ namespace SQLVb6Connection
 
                 throw new Exception(errMsg);
             }
-
-            Close();
-
+            finally
+            {
+                Close();
+            }
         }
 
         private void DeleteDocFromSql(int docId)

@@ -86,9 +86,12 @@ namespace SQLVb6Connection
                 }
                 catch (Exception ex)
                 {
-                    WriteLog(string.Format("Open exception (ix={0}):\t", ex.ToString()));
+                    WriteLog(string.Format("Open exception (ix={0}):\t{1}", ix, ex.ToString()));
+                    if (ix == 4)
+                        throw ex;
                     Thread.Sleep(1000 * ix * ix);
-                    throw ex;
+                    ix++;
+                    continue;
                 }
                 return;
             }
@@ -203,7 +206,7 @@ namespace SQLVb6Connection
         {
             if (connection != null && null == sqlInstanceName)
             {
-                sqlInstanceName = "[" + connection.ConnectionString.Split(';')[1].TrimStart("Initial Catalog=".ToCharArray()) + "]";
+                sqlInstanceName = "[" + new SqlConnectionStringBuilder(connection.ConnectionString).InitialCatalog + "]";
             }
         }
 

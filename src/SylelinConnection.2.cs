@@ -20,6 +20,7 @@ namespace SQLVb6Connection
         public void MergeTracksToSQL(string MdbFilePath, string UserName, string TransactionNote)
         {
             WriteLog("Merge started.");
+            c_progress = 1;
 
             WriteLog("\tWriteXml: Start");
             if (OnMessage != null)

@@ -235,16 +235,20 @@ namespace SQLVb6Connection
             string grMemberOf = String.Empty;
             try
             {
-                PrincipalContext ctx = new PrincipalContext(ContextType.Domain);
-                UserPrincipal user = UserPrincipal.FindByIdentity(ctx, UserName);
-                if (user != null)
+                using (PrincipalContext ctx = new PrincipalContext(ContextType.Domain))
+                using (UserPrincipal user = UserPrincipal.FindByIdentity(ctx, UserName))
                 {
-                    PrincipalSearchResult<Principal> groups = user.GetAuthorizationGroups();
-                    foreach (Principal p in groups)
+                    if (user != null)
                     {
-                        if (p is GroupPrincipal)
+                        using (PrincipalSearchResult<Principal> groups = user.GetAuthorizationGroups())
                         {
-                            grMemberOf = grMemberOf + ((GroupPrincipal)p).Name + ";";
+                            foreach (Principal p in groups)
+                            {
+                                if (p is GroupPrincipal)
+                                {
+                                    grMemberOf = grMemberOf + ((GroupPrincipal)p).Name + ";";
+                                }
+                            }
                         }
                     }
                 }
@@ -259,6 +263,8 @@ namespace SQLVb6Connection
 
         public void LoadTrackTableToMdb(string MdbFilePath)
         {
+            // each job counts its progress steps from 1
+            c_progress = 1;
             if (null != OnMessage)
                 OnMessage(string.Format("4#{0}#{1}", c_progress, "Kezdés"));
             c_progress++;
@@ -340,7 +346,10 @@ namespace SQLVb6Connection
                 WriteLog("LoadTrackTableToMdb:\t ERROR:" + errMsg);
                 throw new Exception(errMsg);
             }
-            Close();
+            finally
+            {
+                Close();
+            }
         }
 
         public void TestXmlStream(string xmlPath, string tableName)
@@ -358,6 +367,7 @@ namespace SQLVb6Connection
             WriteLog(string.Format(
                   "LoadTracksToMdb(TrackIds: {0}, TavkabelIds: {1}, MdbFilePath: {2}, ILock: {3}, UserName: {4}, MaxDate: {5})",
                                         TrackIds, TavkabelIds, MdbFilePath, ILock.ToString(), UserName, MaxDate));
+            c_progress = 1;
 
 
             // Track id-k számmá alakítása
@@ -463,7 +473,10 @@ namespace SQLVb6Connection
                 WriteLog("LoadTracksToMdb:\t ERROR: " + errMsg);
                 throw new Exception(errMsg);
             }
-            Close();
+            finally
+            {
+                Close();
+            }
         }
 
 
@@ -472,6 +485,7 @@ namespace SQLVb6Connection
             WriteLog(string.Format(
                   "LoadUnconnected(MdbFilePath: {0})"
                                         , MdbFilePath));
+            c_progress = 1;
             Open();
 
             transaction = connection.BeginTransaction("Load unconnected To mdb");
@@ -499,7 +513,10 @@ namespace SQLVb6Connection
                 WriteLog("LoadTracksToMdb:\t ERROR: " + errMsg);
                 throw new Exception(errMsg);
             }
-            Close();
+            finally
+            {
+                Close();
+            }
         }
 
         public void LoadDataServiceDataToMdb(string MdbFilePath)
@@ -527,7 +544,10 @@ namespace SQLVb6Connection
                 WriteLog("LoadTracksToMdb:\t ERROR: " + errMsg);
                 throw new Exception(errMsg);
             }
-            Close();
+            finally
+            {
+                Close();
+            }
         }
 
         private void LoadDataServiceDataToMdb(string MdbFilePath, int transId)
@@ -874,7 +894,10 @@ namespace SQLVb6Connection
                 WriteLog("UnlockTracks:\t ERROR: " + errMsg);
                 throw new Exception(errMsg);
             }
-            Close();
+            finally
+            {
+                Close();
+            }
         }
 
         #endregion

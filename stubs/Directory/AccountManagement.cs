@@ -38,7 +38,7 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public abstract class Principal
+    public abstract class Principal : IDisposable
     {
         protected Principal(PrincipalContext context, string name)
         {
@@ -53,6 +53,10 @@ namespace System.DirectoryServices.AccountManagement
         public override string ToString()
         {
             return Name;
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -125,11 +125,11 @@ namespace SQLVb6Connection
       DataTable relation = ds.Tables["RELATIONS"];
       // A source table referenced by several relations is loaded only once. The name is used as
       // given, both in the SQL and as the DataSet table name.
-      List<string> ADDED_TABLES = new List<string>();
+      List<string> addedTables = new List<string>();
       WriteLog("LoadTracksToXML(codetables: )\t start");
       foreach(DataRow row in relation.Rows)
       {
-        if(!ADDED_TABLES.Contains(row["source_table"].ToString()))
+        if(!addedTables.Contains(row["source_table"].ToString()))
         {
           dataAdapter = new SqlDataAdapter("SELECT * FROM " + row["source_table"]?.ToString(), connection);
           dataAdapter.SelectCommand.Transaction = SylelinConnection.transaction;
@@ -137,7 +137,7 @@ namespace SQLVb6Connection
           dataAdapter.Fill(ds);
           ds.Tables[ds.Tables.Count - 1].TableName = row["source_table"].ToString();
           dataAdapter.Dispose();
-          ADDED_TABLES.Add(row["source_table"].ToString());
+          addedTables.Add(row["source_table"].ToString());
         }
       }
       #endregion
@@ -145,7 +145,7 @@ namespace SQLVb6Connection
 
       // geometriák kinyerése
       #region geometry tables
-      DataTable dtInfo = ds.Tables[0];
+      DataTable gfeaturesTable = ds.Tables[0];
 
       string commandText = string.Empty;
       string trackWhereIds = string.Empty;
@@ -270,7 +270,7 @@ namespace SQLVb6Connection
       DataTable gFeaturesTavkabel = new DataTable("GFEATURES_TAVKABEL");
 
       Dictionary<string, int> createdFeatures = new Dictionary<string, int>();
-      foreach(DataRow featureRow in dtInfo.Rows)
+      foreach(DataRow featureRow in gfeaturesTable.Rows)
       {
         if(this.OnMessage != null) OnMessage(string.Format("60#{0}#{1}", this.c_progress, featureRow["table_name"].ToString()));
         this.c_progress++;
@@ -281,29 +281,29 @@ namespace SQLVb6Connection
                                                      FROM sys.columns c
                                                      INNER JOIN sys.tables t ON t.object_id = c.object_id
                                                      AND t.name = '{0}' AND t.type = 'U'", featureRow["table_name"]);
-        SqlCommand cmdColum1 = new SqlCommand(sqlCommand, connection);
-        cmdColum1.Transaction = SylelinConnection.transaction;
-        cmdColum1.CommandTimeout = 1000;
-        SqlDataReader readerColumn1 = cmdColum1.ExecuteReader();
+        SqlCommand columnCommand = new SqlCommand(sqlCommand, connection);
+        columnCommand.Transaction = SylelinConnection.transaction;
+        columnCommand.CommandTimeout = 1000;
+        SqlDataReader columnReader = columnCommand.ExecuteReader();
         string featureColumns = "";
-        while(readerColumn1.Read())
+        while(columnReader.Read())
         {
-          if(readerColumn1.GetString(0).StartsWith("geometry"))
+          if(columnReader.GetString(0).StartsWith("geometry"))
           {
             // Geometry columns are read as text with AsTextZM(), keeping Z and M values, under
             // their own column name, so they load into a plain DataTable and serialize to XML.
-            featureColumns += string.Format("[{0}].[{1}].AsTextZM() as {1}, ", featureRow["table_name"], readerColumn1.GetSqlString(0));
+            featureColumns += string.Format("[{0}].[{1}].AsTextZM() as {1}, ", featureRow["table_name"], columnReader.GetSqlString(0));
           }
           else
           {
-            featureColumns += string.Format("[{0}].[{1}], ", featureRow["table_name"], readerColumn1.GetString(0));
+            featureColumns += string.Format("[{0}].[{1}], ", featureRow["table_name"], columnReader.GetString(0));
           }
         }
         // TrimEnd with a character set strips every trailing comma and space, removing the final
         // ", " separator.
         featureColumns = featureColumns.TrimEnd(", ".ToCharArray());
-        cmdColum1.Dispose();
-        readerColumn1.Dispose();
+        columnCommand.Dispose();
+        columnReader.Dispose();
 
         switch(featureRow["table_name"].ToString())
         {
@@ -362,32 +362,31 @@ namespace SQLVb6Connection
             break;
             #endregion
         }
-        SqlCommand cmdT = new SqlCommand();
-        cmdT = new SqlCommand(commandText, connection);
-        cmdT.Transaction = SylelinConnection.transaction;
-        cmdT.CommandTimeout = 1000;
-        SqlDataReader rdrT = cmdT.ExecuteReader();
-        DataTable dtafs = new DataTable();
-        dtafs.Load(rdrT);
-        if(dtafs.Rows.Count > 0)
+        SqlCommand featureCommand = new SqlCommand(commandText, connection);
+        featureCommand.Transaction = SylelinConnection.transaction;
+        featureCommand.CommandTimeout = 1000;
+        SqlDataReader featureReader = featureCommand.ExecuteReader();
+        DataTable featureTable = new DataTable();
+        featureTable.Load(featureReader);
+        if(featureTable.Rows.Count > 0)
         {
           // A feature joined to several link rows comes back once per link, so rows are reduced to
           // the first per id. CopyToDataTable throws on an empty sequence, which is why this only
           // runs when rows exist. The id column must be a non-null int or Field<int> throws.
-          DataTable result1 = dtafs.AsEnumerable()
+          DataTable distinctFeatures = featureTable.AsEnumerable()
             .GroupBy(r => r.Field<int>("id"))
             .Select(g => g.First())
             .CopyToDataTable();
-          ds.Tables.Add(result1);
+          ds.Tables.Add(distinctFeatures);
         }
         else
-          ds.Tables.Add(dtafs);
+          ds.Tables.Add(featureTable);
         // The table takes the feature table's name, which the remote cable merge, the key building
         // and the link filtering look it up by.
         ds.Tables[ds.Tables.Count - 1].TableName = featureRow["table_name"].ToString();
-        DataColumn state1 = new DataColumn("row_state", System.Type.GetType("System.Int32"));
-        state1.DefaultValue = 0;
-        ds.Tables[ds.Tables.Count - 1].Columns.Add(state1);
+        DataColumn featureState = new DataColumn("row_state", System.Type.GetType("System.Int32"));
+        featureState.DefaultValue = 0;
+        ds.Tables[ds.Tables.Count - 1].Columns.Add(featureState);
         if(TavkabelIds.Count > 0)
         {
           if(featureRow["table_name"].ToString().Equals("HIRKSEGMENTS"))
@@ -425,18 +424,18 @@ namespace SQLVb6Connection
                     TransId
                     );
           }
-          cmdT = new SqlCommand(commandText, connection);
-          cmdT.Transaction = SylelinConnection.transaction;
-          cmdT.CommandTimeout = 1000;
-          rdrT = cmdT.ExecuteReader();
-          dtafs = new DataTable();
-          dtafs.Load(rdrT);
-          if(dtafs.Rows.Count > 0)
+          featureCommand = new SqlCommand(commandText, connection);
+          featureCommand.Transaction = SylelinConnection.transaction;
+          featureCommand.CommandTimeout = 1000;
+          featureReader = featureCommand.ExecuteReader();
+          featureTable = new DataTable();
+          featureTable.Load(featureReader);
+          if(featureTable.Rows.Count > 0)
           {
-            DataTable result1 = dtafs.AsEnumerable().GroupBy(r => r.Field<int>("id")).Select(g => g.First()).CopyToDataTable();
+            DataTable distinctFeatures = featureTable.AsEnumerable().GroupBy(r => r.Field<int>("id")).Select(g => g.First()).CopyToDataTable();
 
             // Rows already loaded through a track link are not imported a second time.
-            foreach(DataRow rowToFind in result1.Rows)
+            foreach(DataRow rowToFind in distinctFeatures.Rows)
             {
               if(!TableContains(ds.Tables[featureRow["table_name"].ToString()], rowToFind))
               {
@@ -448,11 +447,11 @@ namespace SQLVb6Connection
           {
             if(!ds.Tables.Contains(featureRow["table_name"].ToString()))
             {
-              ds.Tables.Add(dtafs);
+              ds.Tables.Add(featureTable);
               ds.Tables[ds.Tables.Count - 1].TableName = featureRow["table_name"].ToString();
-              state1 = new DataColumn("row_state", System.Type.GetType("System.Int32"));
-              state1.DefaultValue = 0;
-              ds.Tables[ds.Tables.Count - 1].Columns.Add(state1);
+              featureState = new DataColumn("row_state", System.Type.GetType("System.Int32"));
+              featureState.DefaultValue = 0;
+              ds.Tables[ds.Tables.Count - 1].Columns.Add(featureState);
             }
           }
         }
@@ -577,9 +576,9 @@ namespace SQLVb6Connection
         // Only the listed columns are filled into the existing TRACKS table; its other columns
         // stay null for linked tracks. The literal row_state 4 replaces the column default.
         string commandstr = @"SELECT [id] ,[nev] ,[hosszu_nev] ,[nevl_atmero_fk] ,[szall_kozeg_fk] ,[terv_nyomas_fk] ,[eng_nyomas_fk] ,[eng_erv] ,[uzem_ido] ,[megj], [created], [deleted], 4 as row_state FROM [dbo].[TRACKS] WHERE ([id] = '" + id.ToString() + "') AND (([created] <= '" + TransId.ToString() + "') AND (([deleted] IS NULL) OR ([deleted] > '" + TransId.ToString() + "')) )";
-        SqlDataAdapter dtLinkedTrack = new SqlDataAdapter(commandstr, connection);
-        dtLinkedTrack.SelectCommand.Transaction = SylelinConnection.transaction;
-        dtLinkedTrack.Fill(ds.Tables["TRACKS"]);
+        SqlDataAdapter linkedTrackAdapter = new SqlDataAdapter(commandstr, connection);
+        linkedTrackAdapter.SelectCommand.Transaction = SylelinConnection.transaction;
+        linkedTrackAdapter.Fill(ds.Tables["TRACKS"]);
       }
       #endregion
       WriteLog("LoadTracksToXML(LinkedTracks)\t end");
@@ -612,8 +611,8 @@ namespace SQLVb6Connection
       // index them directly.
       ds.Merge(GetDocsList(TrackIds, ds, TransId));
 
-      DataColumn _Path = new DataColumn("_path", System.Type.GetType("System.String"));
-      ds.Tables["DOCUMENTS"].Columns.Add(_Path);
+      DataColumn pathColumn = new DataColumn("_path", System.Type.GetType("System.String"));
+      ds.Tables["DOCUMENTS"].Columns.Add(pathColumn);
 
       state = new DataColumn("row_state", System.Type.GetType("System.Int32"));
       state.DefaultValue = 0;

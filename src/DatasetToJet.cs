@@ -10,7 +10,7 @@ namespace SQLVb6Connection
     /// </summary>
     public static class DatasetToJet
     {
-        private const string JetProvider = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=";
+        internal const string JetProvider = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=";
 
         // progress: "60/<table number>#<table name>"
         public static event SqlVb6ConnectionOnMessage OnMessage;

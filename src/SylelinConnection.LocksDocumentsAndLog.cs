@@ -402,11 +402,11 @@ namespace SQLVb6Connection
             // @@Identity is the last identity value produced on this connection in any scope. The
             // insert above must therefore be the last identity-generating statement before this
             // query.
-            string queryString2 = "SELECT id FROM [dbo].[DOCUMENTS] WHERE id = @@Identity";
-            SqlCommand command2 = new SqlCommand(queryString2, connection);
-            command2.Transaction = transaction;
+            string idQueryString = "SELECT id FROM [dbo].[DOCUMENTS] WHERE id = @@Identity";
+            SqlCommand idCommand = new SqlCommand(idQueryString, connection);
+            idCommand.Transaction = transaction;
             // The direct (int) cast requires the id column to be an int column.
-            sqlDocumentId = (int)command2.ExecuteScalar();
+            sqlDocumentId = (int)idCommand.ExecuteScalar();
 
             binReader.Close();
             fs.Close();
@@ -673,13 +673,13 @@ namespace SQLVb6Connection
 
             // ToTable keeps the source table name, so the returned tables can still be found by
             // name in the DataSet.
-            DataView view1 = new DataView(docsTable);
-            view1.Sort = "id ASC";
-            DataTable sortedDocs = view1.ToTable();
+            DataView docsView = new DataView(docsTable);
+            docsView.Sort = "id ASC";
+            DataTable sortedDocs = docsView.ToTable();
 
-            DataView view2 = new DataView(docsGFeaturesTable);
-            view2.Sort = "id ASC";
-            DataTable sortedGfeatures = view2.ToTable();
+            DataView docsGfView = new DataView(docsGFeaturesTable);
+            docsGfView.Sort = "id ASC";
+            DataTable sortedGfeatures = docsGfView.ToTable();
 
             returnTableSet.Tables.Add(sortedDocs);
             returnTableSet.Tables.Add(sortedGfeatures);
@@ -730,11 +730,11 @@ namespace SQLVb6Connection
                         destFilePath += fileName;
 
                         // FileMode.Create overwrites an existing file of the same name.
-                        using (FileStream SqlFileStream = new FileStream(destFilePath, FileMode.Create, FileAccess.Write, FileShare.Write))
+                        using (FileStream fileStream = new FileStream(destFilePath, FileMode.Create, FileAccess.Write, FileShare.Write))
                         {
-                            SqlFileStream.Write(FileContent, 0, FileContent.Length);
-                            SqlFileStream.Flush();
-                            SqlFileStream.Close();
+                            fileStream.Write(FileContent, 0, FileContent.Length);
+                            fileStream.Flush();
+                            fileStream.Close();
                         }
                     }
 
@@ -781,12 +781,12 @@ namespace SQLVb6Connection
 
             queryString = @"SELECT * FROM [dbo].[DOCUMENTS]";
 
-            SqlDataAdapter dataAdapter2 = new SqlDataAdapter(queryString, connection);
-            dataAdapter2.SelectCommand.Transaction = transaction;
-            SqlCommandBuilder insUpdDelCmbBldr1 = new SqlCommandBuilder(dataAdapter2);
-            insUpdDelCmbBldr1.GetDeleteCommand();
-            DataTable tableData2 = new DataTable();
-            dataAdapter2.Fill(tableData2);
+            SqlDataAdapter docsDataAdapter = new SqlDataAdapter(queryString, connection);
+            docsDataAdapter.SelectCommand.Transaction = transaction;
+            SqlCommandBuilder docsCmdBuilder = new SqlCommandBuilder(docsDataAdapter);
+            docsCmdBuilder.GetDeleteCommand();
+            DataTable docsTableData = new DataTable();
+            docsDataAdapter.Fill(docsTableData);
         }
 
         /// <summary>

@@ -330,8 +330,8 @@ namespace SQLVb6Connection
             da.SelectCommand.Transaction = transaction;
             SqlCommandBuilder cb = new SqlCommandBuilder(da);
             // Requesting the commands makes the builder generate them before Update runs.
-            SqlCommand cmd1 = cb.GetUpdateCommand();
-            SqlCommand cmd2 = cb.GetInsertCommand();
+            SqlCommand updateCommand = cb.GetUpdateCommand();
+            SqlCommand insertCommand = cb.GetInsertCommand();
             DataTable dt = new DataTable();
             // Fill loads every existing row, only to get the schema. Only the new row is passed to
             // Update.

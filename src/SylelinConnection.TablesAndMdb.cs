@@ -99,14 +99,14 @@ namespace SQLVb6Connection
             sda.Update(temp);
 
             //Új rekord azonosítójának lekérdezése
-            string sql2 = "SELECT id FROM " + sourceTable.TableName + " WHERE id = @@Identity";
-            SqlCommand cmd = new SqlCommand(sql2, connection);
+            string idSql = "SELECT id FROM " + sourceTable.TableName + " WHERE id = @@Identity";
+            SqlCommand cmd = new SqlCommand(idSql, connection);
             cmd.Transaction = transaction;
             // If no row matches, ExecuteScalar returns null and the cast throws. The id column
             // must be int.
             int res = (int)cmd.ExecuteScalar();
 
-            return (int)res;
+            return res;
         }
 
         /// <summary>
@@ -485,7 +485,7 @@ namespace SQLVb6Connection
             DataSet ds = new DataSet();//XML-be írásra kerülő tábla
             SqlDataAdapter sda = new SqlDataAdapter("SELECT * FROM RELATIONS", connection);
             sda.SelectCommand.Transaction = transaction;
-            SqlCommandBuilder update = new SqlCommandBuilder(sda);
+            SqlCommandBuilder builder = new SqlCommandBuilder(sda);
             // Fill(DataSet) adds a table named "Table", or merges into one that already has that
             // name. Each new table must be renamed straight after its Fill. Otherwise the next
             // Fill merges its rows into the same table.
@@ -502,7 +502,7 @@ namespace SQLVb6Connection
                 {
                     sda = new SqlDataAdapter("SELECT * FROM " + r["source_table"], connection);
                     sda.SelectCommand.Transaction = transaction;
-                    update = new SqlCommandBuilder(sda);
+                    builder = new SqlCommandBuilder(sda);
                     sda.Fill(ds);//Tábla (relations.source_table) adatkészletbe töltése
                     ds.Tables[ds.Tables.Count - 1].TableName = r["source_table"].ToString();//Tábla nevének beállítása 
                     sda.Dispose();
@@ -512,7 +512,7 @@ namespace SQLVb6Connection
 
             sda = new SqlDataAdapter("SELECT * FROM GFEATURES", connection);
             sda.SelectCommand.Transaction = transaction;
-            update = new SqlCommandBuilder(sda);
+            builder = new SqlCommandBuilder(sda);
             sda.Fill(ds);//GFEATURES tábla adatkészletbe töltése
             ds.Tables[ds.Tables.Count - 1].TableName = "GFEATURES";//Tábla nevének beállítása 
             sda.Dispose();
@@ -525,7 +525,7 @@ namespace SQLVb6Connection
                 {
                     sda = new SqlDataAdapter("SELECT TOP 0 * FROM [dbo].[" + r["table_name"].ToString() + "]", connection);
                     sda.SelectCommand.Transaction = transaction;
-                    update = new SqlCommandBuilder(sda);
+                    builder = new SqlCommandBuilder(sda);
                     sda.Fill(ds);//Tábla (gfeatures.table_name) adatkészletbe töltése
                     ds.Tables[ds.Tables.Count - 1].TableName = r["table_name"].ToString();//Tábla nevének beállítása 
                     sda.Dispose();

@@ -93,7 +93,7 @@ namespace SQLVb6Connection
                 Dictionary<int, int> tavKabelDictionary = MergeKeyTable(ds.Tables["TAVKABEL"], transID);
                 WriteLog("\tProcess Tavkabel: End");
 
-                DateTime d1 = DateTime.Now;
+                DateTime mergeStart = DateTime.Now;
                 foreach (DataRow dr in ds.Tables["GFEATURES"].Rows)
                 {
                     // Throws a NullReferenceException if GFEATURES names a table the export does
@@ -129,7 +129,7 @@ namespace SQLVb6Connection
                         WriteLog(@"	MergeFeatureTable (" + dr["table_name"] + "): End");
                     }
                 }
-                WriteLog("	##MergeTotalSeconds:	" + (DateTime.Now - d1).TotalSeconds.ToString());
+                WriteLog("	##MergeTotalSeconds:	" + (DateTime.Now - mergeStart).TotalSeconds.ToString());
 
                 transaction.Commit();
             }
@@ -392,17 +392,17 @@ namespace SQLVb6Connection
                     double elev = Math.Abs((double)p2.M - (double)p1.M);
                     // A zero-length edge with no rise gives NaN, which fails every range check and
                     // adds nothing; with a rise it gives 90° and a length of 0.
-                    double tan = Math.Atan(elev / distanceM0) * 180 / Math.PI;
-                    double tan2 = Math.Atan(elev / distanceM) * 180 / Math.PI;
-                    if (tan >= 0 && tan < 15)
+                    double angle = Math.Atan(elev / distanceM0) * 180 / Math.PI;
+                    double angle3D = Math.Atan(elev / distanceM) * 180 / Math.PI;
+                    if (angle >= 0 && angle < 15)
                     {
                         lengths[0] += distanceM0;
                     }
-                    else if (tan >= 15 && tan < 40)
+                    else if (angle >= 15 && angle < 40)
                     {
                         lengths[1] += distanceM0;
                     }
-                    else if (tan >= 40 && tan <= 90)
+                    else if (angle >= 40 && angle <= 90)
                     {
                         lengths[2] += distanceM0;
                     }

@@ -36,7 +36,7 @@ namespace SQLVb6Connection
 
         // instance properties
         private string userName = null;
-        private string sqlInstanceName = null;
+        private string sqlDatabaseName = null;
 
         private int c_progress = 1;
 
@@ -59,9 +59,9 @@ namespace SQLVb6Connection
             userName = UserName;
             WriteLog(string.Format("Connect:\t1 {0}", userName));
 
-            getInstanceName();
+            getDatabaseName();
 
-            WriteLog(string.Format("Connect:\t end {0}", sqlInstanceName));
+            WriteLog(string.Format("Connect:\t end {0}", sqlDatabaseName));
         }
 
         // connect with the default connection string
@@ -106,10 +106,10 @@ namespace SQLVb6Connection
 
         public void UnlockUser(string UserName)
         {
-            unlockUserX(UserName);
+            unlockUser(UserName);
         }
 
-        private void unlockUserX(string UserName)
+        private void unlockUser(string UserName)
         {
             Open();
 
@@ -141,15 +141,15 @@ namespace SQLVb6Connection
 
         private bool hasLockedTracks(string userName)
         {
-            var TrackLockTable = new SqlDataAdapter(
+            var trackLockAdapter = new SqlDataAdapter(
                                                 "SELECT * " +
                                                   "FROM [dbo].[TRACK_LOCK] " +
                                                   "WHERE [user_name] = @userName " +
                                                   "    AND [lockstate_kod] = 0", connection);
-            TrackLockTable.SelectCommand.Parameters.AddWithValue("@userName", userName ?? string.Empty);
+            trackLockAdapter.SelectCommand.Parameters.AddWithValue("@userName", userName ?? string.Empty);
 
             DataTable TrackLockDataTable = new DataTable("TRACK_LOCK");
-            TrackLockTable.Fill(TrackLockDataTable);
+            trackLockAdapter.Fill(TrackLockDataTable);
             return TrackLockDataTable.Rows.Count > 0 ? true : false;
         }
 
@@ -166,7 +166,7 @@ namespace SQLVb6Connection
             // delete password valid date
             string settingDate = "ItrDeletePasswordValid";
 
-            var settingsTable = new SqlDataAdapter(
+            var settingsAdapter = new SqlDataAdapter(
                                                 string.Format(
                                                 "SELECT *\r\n" +
                                                 "  FROM [dbo].[SETTINGS] T1\r\n" +
@@ -175,7 +175,7 @@ namespace SQLVb6Connection
                                                 , settingName, settingDate), connection);
 
             DataTable SettingsDataTable = new DataTable("SETTINGS");
-            settingsTable.Fill(SettingsDataTable);
+            settingsAdapter.Fill(SettingsDataTable);
 
             return PasswordHash(password) == SettingsDataTable.Rows[0]["value"].ToString()
                     && DateTime.Today.ToString("yyyy.MM.dd.") == SettingsDataTable.Rows[1]["value"].ToString();
@@ -202,11 +202,11 @@ namespace SQLVb6Connection
             return hex.ToString();
         }
 
-        private void getInstanceName()
+        private void getDatabaseName()
         {
-            if (connection != null && null == sqlInstanceName)
+            if (connection != null && null == sqlDatabaseName)
             {
-                sqlInstanceName = "[" + new SqlConnectionStringBuilder(connection.ConnectionString).InitialCatalog + "]";
+                sqlDatabaseName = "[" + new SqlConnectionStringBuilder(connection.ConnectionString).InitialCatalog + "]";
             }
         }
 
@@ -263,7 +263,7 @@ namespace SQLVb6Connection
 
         public void LoadTrackTableToMdb(string MdbFilePath)
         {
-            // each job counts its progress steps from 1
+            // progress steps are counted from 1 on every call
             c_progress = 1;
             if (null != OnMessage)
                 OnMessage(string.Format("4#{0}#{1}", c_progress, "Kezdés"));
@@ -783,9 +783,9 @@ namespace SQLVb6Connection
                     }
                 }
 
-                DataColumn newColumn2 = new DataColumn("row_state", System.Type.GetType("System.Int32"));
-                newColumn2.DefaultValue = 0;
-                dataSet.Tables[dataSet.Tables.Count - 1].Columns.Add(newColumn2);
+                DataColumn featureRowState = new DataColumn("row_state", System.Type.GetType("System.Int32"));
+                featureRowState.DefaultValue = 0;
+                dataSet.Tables[dataSet.Tables.Count - 1].Columns.Add(featureRowState);
 
                 foreach (DataRow dr in dataSet.Tables[gfeaturesTRow["table_name"].ToString()].Rows)
                 {

@@ -14,7 +14,7 @@ namespace SQLVb6Connection
             DataSet ds = new DataSet();
 
             ADODB.Connection connection = new ADODB.Connection();
-            connection.Open("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + mdbPath);
+            connection.Open(DatasetToJet.JetProvider + mdbPath);
             try
             {
                 ADOX.Catalog catalog = new ADOX.Catalog();

@@ -11,7 +11,7 @@ using SqlDataAdapter = lib::System.Data.SqlClient.SqlDataAdapter;
 
 /// <summary>
 /// A fresh stand-in database TTR_TEST in a folder of its own, made from sql/schema.sql, with
-/// helpers that add the rows a test needs and read back what a job wrote.
+/// helpers that add the rows a test needs and read back what the library wrote.
 /// </summary>
 public sealed class TestDatabase : IDisposable
 {

@@ -38,7 +38,7 @@ public static class TrackData
         db.Execute("INSERT INTO [dbo].[DOCUMENTS_GFEATURES] ([feature_table], [feature_id], [doc_id], [created]) VALUES (1, 1, 1, 1)");
     }
 
-    // an MDB's tables and rows, as the check-in jobs read it
+    // an MDB's tables and rows, as the check-in methods read it
     public static DataSet ReadMdb(string mdbPath)
     {
         string xmlPath = Path.ChangeExtension(mdbPath, ".read.xml");

@@ -37,9 +37,9 @@ namespace SQLVb6Connection
 
             // The derived update command needs a primary key in the SELECT * result, or Update
             // cannot build its WHERE clause.
-            SqlCommandBuilder insUpdDelCmbBldr = new SqlCommandBuilder(dataAdapter);
-            insUpdDelCmbBldr.GetUpdateCommand();
-            insUpdDelCmbBldr.GetInsertCommand();
+            SqlCommandBuilder commandBuilder = new SqlCommandBuilder(dataAdapter);
+            commandBuilder.GetUpdateCommand();
+            commandBuilder.GetInsertCommand();
             DataTable tableData = new DataTable();
             dataAdapter.Fill(tableData);
 
@@ -106,9 +106,9 @@ namespace SQLVb6Connection
             SqlDataAdapter dataAdapter = new SqlDataAdapter(queryString, connection);
             dataAdapter.SelectCommand.Transaction = transaction;
 
-            SqlCommandBuilder insUpdDelCmbBldr = new SqlCommandBuilder(dataAdapter);
-            insUpdDelCmbBldr.GetUpdateCommand();
-            insUpdDelCmbBldr.GetInsertCommand();
+            SqlCommandBuilder commandBuilder = new SqlCommandBuilder(dataAdapter);
+            commandBuilder.GetUpdateCommand();
+            commandBuilder.GetInsertCommand();
             DataTable tableData = new DataTable();
             dataAdapter.Fill(tableData);
 
@@ -181,9 +181,9 @@ namespace SQLVb6Connection
             SqlDataAdapter dataAdapter = new SqlDataAdapter(queryString, connection);
             dataAdapter.SelectCommand.Transaction = transaction;
 
-            SqlCommandBuilder insUpdDelCmbBldr = new SqlCommandBuilder(dataAdapter);
-            insUpdDelCmbBldr.GetUpdateCommand();
-            insUpdDelCmbBldr.GetInsertCommand();
+            SqlCommandBuilder commandBuilder = new SqlCommandBuilder(dataAdapter);
+            commandBuilder.GetUpdateCommand();
+            commandBuilder.GetInsertCommand();
             DataTable tableData = new DataTable();
             dataAdapter.Fill(tableData);
 
@@ -426,10 +426,10 @@ namespace SQLVb6Connection
 
             SqlDataAdapter dataAdapter = new SqlDataAdapter(queryString, connection);
             dataAdapter.SelectCommand.Transaction = transaction;
-            SqlCommandBuilder insUpdDelCmbBldr = new SqlCommandBuilder(dataAdapter);
-            insUpdDelCmbBldr.GetInsertCommand();
-            insUpdDelCmbBldr.GetUpdateCommand();
-            insUpdDelCmbBldr.GetDeleteCommand();
+            SqlCommandBuilder commandBuilder = new SqlCommandBuilder(dataAdapter);
+            commandBuilder.GetInsertCommand();
+            commandBuilder.GetUpdateCommand();
+            commandBuilder.GetDeleteCommand();
 
             DataTable tableData = new DataTable();
             dataAdapter.Fill(tableData);
@@ -506,10 +506,10 @@ namespace SQLVb6Connection
 
             SqlDataAdapter dataAdapter = new SqlDataAdapter(queryString, connection);
             dataAdapter.SelectCommand.Transaction = transaction;
-            SqlCommandBuilder insUpdDelCmbBldr = new SqlCommandBuilder(dataAdapter);
-            insUpdDelCmbBldr.GetInsertCommand();
-            insUpdDelCmbBldr.GetUpdateCommand();
-            insUpdDelCmbBldr.GetDeleteCommand();
+            SqlCommandBuilder commandBuilder = new SqlCommandBuilder(dataAdapter);
+            commandBuilder.GetInsertCommand();
+            commandBuilder.GetUpdateCommand();
+            commandBuilder.GetDeleteCommand();
 
             DataTable tableData = new DataTable();
             dataAdapter.Fill(tableData);
@@ -532,7 +532,7 @@ namespace SQLVb6Connection
         /// both tables through ref. Every table named in GFEATURES.table_name must be in sqlDs, and
         /// every id read with Field&lt;int&gt; must be a non-null int.
         /// </summary>
-        private void SegedTabla(DataSet sqlDs, ref DataTable docs, ref DataTable docsGf)
+        private void FilterDocuments(DataSet sqlDs, ref DataTable docs, ref DataTable docsGf)
         {
             HashSet<int> dsDocIds = new HashSet<int>();
             HashSet<int> dsDocsGfIds = new HashSet<int>();
@@ -641,7 +641,7 @@ namespace SQLVb6Connection
             adapterGf.Fill(docsGFeaturesTable);
             adapterGf.Dispose();
 
-            // Documents are loaded without the transaction filter. SegedTabla then keeps only
+            // Documents are loaded without the transaction filter. FilterDocuments then keeps only
             // those reached through a visible link.
             string sqlTextDocs = @"SELECT id, doc_name, doctype_kod, doc_note, created, deleted 
                                                       FROM [dbo].[DOCUMENTS]";
@@ -668,7 +668,7 @@ namespace SQLVb6Connection
                 adapterGfEmpty.Dispose();
             }
             WriteLog($"\t\tDocumentFilter >>>");
-            SegedTabla(sqlDs, ref docsTable, ref docsGFeaturesTable);
+            FilterDocuments(sqlDs, ref docsTable, ref docsGFeaturesTable);
             WriteLog($"\t\tDocumentFilter <<<");
 
             // ToTable keeps the source table name, so the returned tables can still be found by
@@ -774,8 +774,8 @@ namespace SQLVb6Connection
 
             SqlDataAdapter dataAdapter = new SqlDataAdapter(queryString, connection);
             dataAdapter.SelectCommand.Transaction = transaction;
-            SqlCommandBuilder insUpdDelCmbBldr = new SqlCommandBuilder(dataAdapter);
-            insUpdDelCmbBldr.GetDeleteCommand();
+            SqlCommandBuilder commandBuilder = new SqlCommandBuilder(dataAdapter);
+            commandBuilder.GetDeleteCommand();
             DataTable tableData = new DataTable();
             dataAdapter.Fill(tableData);
 
@@ -783,8 +783,8 @@ namespace SQLVb6Connection
 
             SqlDataAdapter docsDataAdapter = new SqlDataAdapter(queryString, connection);
             docsDataAdapter.SelectCommand.Transaction = transaction;
-            SqlCommandBuilder docsCmdBuilder = new SqlCommandBuilder(docsDataAdapter);
-            docsCmdBuilder.GetDeleteCommand();
+            SqlCommandBuilder docsCommandBuilder = new SqlCommandBuilder(docsDataAdapter);
+            docsCommandBuilder.GetDeleteCommand();
             DataTable docsTableData = new DataTable();
             docsDataAdapter.Fill(docsTableData);
         }

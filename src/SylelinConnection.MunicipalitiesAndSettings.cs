@@ -124,8 +124,8 @@ namespace SQLVb6Connection
             da = new SqlDataAdapter(sqlstr, connection);
             cb = new SqlCommandBuilder(da);
             
-            DataTable track = new DataTable("tavkabel");
-            da.Fill(track);
+            DataTable tavkabel = new DataTable("tavkabel");
+            da.Fill(tavkabel);
 
             DataTable Segments = GetHirkSegments(TavkabelId);
             foreach (DataRow segment in Segments.Rows)
@@ -152,11 +152,11 @@ namespace SQLVb6Connection
             }
             TelepulesNames = TelepulesNames.TrimEnd(';');
             // Same write-back rule as for tracks: a changed list, and the newest year only.
-            if (track.Rows[0]["telepulesek"].ToString() != TelepulesNames
+            if (tavkabel.Rows[0]["telepulesek"].ToString() != TelepulesNames
                 && Year == GetAlapterkepYears().Max())
             {
-                track.Rows[0]["telepulesek"] = TelepulesNames;
-                da.Update(track);
+                tavkabel.Rows[0]["telepulesek"] = TelepulesNames;
+                da.Update(tavkabel);
             }
             
             WriteLog("GetTelepulesNamesFromTrackId2: " + TavkabelId.ToString() + " <<<");
